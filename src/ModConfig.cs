@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using BepInEx.Core.Logging.Interpolation;
 using UnityEngine;
 
 namespace PapersPleasePlus;

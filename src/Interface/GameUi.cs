@@ -5,7 +5,6 @@ using System.Reflection;
 using app.ent;
 using app.vis;
 using BepInEx;
-using BepInEx.Core.Logging.Interpolation;
 using data;
 
 namespace PapersPleasePlus.Interface

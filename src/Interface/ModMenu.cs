@@ -6,14 +6,12 @@ using PapersPleasePlus.Core;
 using PapersPleasePlus.Gameplay;
 using PapersPleasePlus.Triche;
 using play;
-using play.night.bedroom.ent;
-using play.night.gameover;
 using play.night.ent;
-using play.night.portrait.ent;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using UnityEngine;
+using Input = UnityEngine.Input;
 
 namespace PapersPleasePlus.Interface;
 
@@ -659,6 +657,71 @@ internal static class NightShop
             return;
         }
         Selected.Add(offer.Tag);
+    }
+
+    // Cases du mod dessinées sur la planche du soir, puis le total coché et le message.
+    public static void Draw(Drawer drawer, Res res)
+    {
+        if (!Active)
+        {
+            Ui.Skip();
+            return;
+        }
+        // Un budget jamais vu ouvre un nouveau soir : les coches d'un autre soir sont oubliées.
+        if (CurrentBudget.Pointer != _budgetPtr)
+        {
+            _budgetPtr = CurrentBudget.Pointer;
+            Selected.Clear();
+        }
+
+        ReadSlotSizeFromImage(res);
+        ComputeSlots();
+        if (!_sizeLogged)
+        {
+            _sizeLogged = true;
+            Plugin.Logger.LogInfo($"[Améliorations] Cases du soir : {SlotW}x{SlotH} ({(SizeFromGame ? "jeu" : "repli")}).");
+        }
+
+        if (_font == null)
+            _font = Ui.GetFont("large");
+        if (_small == null)
+            _small = Ui.GetFont("regular") ?? _font;
+        if (_small == null)
+        {
+            Ui.Skip();
+            return;
+        }
+
+        Ui.Begin(drawer);
+        int night = Night;
+        double lh = _small.lineHeight;
+        foreach (var s in _slots)
+        {
+            var r = s.Rect;
+            Ui.Box(r, _small, s.Owned ? COwned : Ui.Hover(r) ? CHover : CSlot);
+            Ui.Check(r.X + 4, r.Y + 4, 12, Selected.Contains(s.Offer.Tag), CInk, CRed, CSlot);
+            Ui.Label(r.X + 20, r.Y + 3, s.Offer.ShortText, _small, s.Owned ? CDim : CWhite);
+            Ui.Label(r.X + 20, r.Y + 3 + lh, $"{Ameliorations.PriceFor(s.Offer, night)} cr", _small, CInk);
+            // Owned slots take no click, as in HandlePointer.
+            if (!s.Owned)
+            {
+                var offer = s.Offer;
+                Ui.OnClick(r, () => Toggle(offer, night));
+            }
+        }
+
+        // Sous la planche : total des cases cochées, puis le message bref.
+        var big = _font ?? _small;
+        double x = CurrentBudget.worldPos().x + PosX;
+        double y = _bottom + 4;
+        if (Selected.Count > 0)
+        {
+            int cost = SelectedCost();
+            Ui.Label(x, y, Lang.T($"Améliorations : {cost} crédits", $"Upgrades: {cost} credits"), big, CInk, CSlot, 2, 1);
+            y += big.lineHeight + 4;
+        }
+        if (_message != null && Time.realtimeSinceStartup < _messageUntil)
+            Ui.Label(x, y, _message, big, CWhite, CRed, 2, 1);
     }
 
     public static bool HandlePointer(double x, double y, bool justDown)

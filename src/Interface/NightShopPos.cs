@@ -2,7 +2,6 @@ using System;
 using HarmonyLib;
 using BepInEx.Logging;
 using app.vis;
-using log.data;
 using play.night;
 
 namespace PapersPleasePlus.Interface

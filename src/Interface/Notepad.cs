@@ -7,6 +7,7 @@ using PapersPleasePlus.Core;
 using play.day;
 using play.day.booth;
 using UnityEngine;
+using Input = UnityEngine.Input;
 
 namespace PapersPleasePlus.Interface
 {

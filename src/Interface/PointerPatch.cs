@@ -2,7 +2,6 @@ using HarmonyLib;
 using app.ent;
 using app.vis;
 using BepInEx;
-using BepInEx.Core.Logging.Interpolation;
 
 namespace PapersPleasePlus.Interface
 {

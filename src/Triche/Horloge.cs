@@ -58,6 +58,60 @@ internal static class Horloge
     }
 
     /// <summary>
+    /// Appelé après chaque mise à jour d'une horloge du jeu, avec le temps réel d'avant la mise à
+    /// jour : suit la journée, cumule l'écart du gel, applique la limite d'entrants et sonne la fin.
+    /// </summary>
+    public static void OnClockUpdated(app.Clock clock, double rawBefore)
+    {
+        Booth? booth = GameState.CurrentBooth;
+        // Only the current booth's clock counts; the game's other clocks are left alone.
+        if (clock == null || booth?.boothClock == null || booth.boothClock.Pointer != clock.Pointer) return;
+
+        if (clock.Pointer != ClockPtr)
+        {
+            // Horloge jamais vue : nouvelle journée, tout repart de zéro.
+            ClockPtr = clock.Pointer;
+            Offset = 0;
+            _wasFrozen = false;
+            _bellPlayed = false;
+            _lastEffective = double.NaN;
+            GameState.EndDayRequested = false;
+            Plugin.Logger.LogInfo("[Triche] Nouvelle journée : horloge de service suivie.");
+        }
+
+        _wasFrozen = ModConfig.GelHorlogeInspection.Value && GameState.InDay && (booth.boothEnv?.hasTraveler ?? false);
+        if (_wasFrozen)
+        {
+            // Only a natural step counts. A longer jump (a load, a pause) adds nothing.
+            double step = RawTime(clock) - rawBefore;
+            if (step > 0 && step <= MaxNaturalStep)
+                Offset += step * (1.0 - ModConfig.VitesseHorlogeInspection.Value);
+        }
+
+        Day? day = booth.day;
+        if (day != null && !GameState.EndDayRequested && LimitReached(booth, day))
+        {
+            GameState.EndDayRequested = true;
+            Plugin.Logger.LogInfo($"[Triche] Limite de {ModConfig.LimiteEntrants.Value} entrants atteinte : fin de journée demandée.");
+        }
+
+        if (!_bellPlayed && DayEnds(booth))
+        {
+            _bellPlayed = true;
+            PlayBell(booth);
+            Plugin.Logger.LogInfo($"[Triche] Fin de journée après {_lastEffective:0} s de service effectif.");
+        }
+        _lastEffective = EffectiveTime(clock);
+    }
+
+    /// <summary>
+    /// La fin demandée prend effet une fois le minimum d'entrants du jour servi.
+    /// </summary>
+    public static bool DayEnds(Booth booth) =>
+        GameState.EndDayRequested && booth.day != null
+        && (booth.engine?.numTravelers ?? 0) >= booth.day.minTravelers;
+
+    /// <summary>
     /// Limite fixée par le mod : renvoie true dès que le nombre d'entrants atteint
     /// max(LimiteEntrants, minimum d'entrants du jour). Une limite de 0 désactive le test.
     /// </summary>
