@@ -37,6 +37,8 @@ internal static class FamilyCtorPatch
             Plugin.Logger.LogInfo($"[Bilan] Événements du soir {__5.id} : {string.Join(", ", list)}");
 
             if (!Ameliorations.Active) return;
+            // Before the configured first night, the game's own upgrade events are kept.
+            if (__5.id < ModConfig.AmeliorationsPremierSoir.Value) return;
             // Walking backwards means a splice never shifts entries still to be checked, so
             // list[i] still matches ids[i].
             for (int i = ids.length - 1; i >= 0; i--)

@@ -62,6 +62,22 @@ public class RuleTests : GameTest
     }
 
     [Fact]
+    public void BeforeTheFirstEveningTheGameKeepsItsUpgradeEventsAndLinesAndNoShopShows()
+    {
+        ModConfig.AmeliorationsAToutMoment.Value = true;
+        ModConfig.AmeliorationsPremierSoir.Value = 5;
+        var early = new Evening(night: 3, money: 60, "upgrade-inspect", "news", "UPGRADE_TABS");
+        early.Frame();
+        Assert.Equal(new[] { "BOOTH", "RENT", "upgrade-inspect", "news", "UPGRADE_TABS" }, early.LineNames);
+        Assert.DoesNotContain(Texts(early.Drawer), t => t.text == "SPACE");
+
+        var first = new Evening(night: 5, money: 60, "upgrade-inspect", "news", "UPGRADE_TABS");
+        first.Frame();
+        Assert.Equal(new[] { "RENT", "news" }, first.LineNames);
+        Assert.Contains(Texts(first.Drawer), t => t.text == "SPACE");
+    }
+
+    [Fact]
     public void NotepadKeepsTheTenLatestNotesAndARightClickOnANotedFieldRemovesIt()
     {
         var desk = new Desk();
