@@ -456,6 +456,8 @@ namespace PapersPleasePlus.Interface
                     // Taille réduite pour voir tout le portrait (§4.22).
                     img = env.getImage(category, name, 0.5, 0, 0) ?? img;
                 }
+                else
+                    img = null;
                 // Images of 2 px or less on either side count as missing, and the search moves on
                 // to the criminal list and then to a face string.
                 if (img != null && img.width > 2 && img.height > 2)

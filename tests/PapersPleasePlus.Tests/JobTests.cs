@@ -239,9 +239,16 @@ public class JobTests : GameTest
         Click((200, 150), desk.GameInput, desk.Frame, button: 1);
         Assert.Null(ui.selected);
         Assert.Contains("[Bloc-notes] Passport/Name = « IVAN »", Loader.Log);
+        // The game hands a small placeholder for this photo: the criminal's own face is noted.
+        var portrait = new Image(24, 30);
+        desk.Day.criminals.push(new Criminal { face = new Face { headOnlyImage = portrait } });
+        desk.Booth.boothEnv.images["Bulletin/Criminal0"] = new Image(40, 40);
+        ui.inspectables.Add(new Inspectable("Bulletin/Criminal0", new Rect(200, 180, 60, 12)));
+        Click((200, 180), desk.GameInput, desk.Frame, button: 1);
 
-        Click(Find(desk.Drawer, "NOTES 1"), desk.GameInput, desk.Frame);
+        Click(Find(desk.Drawer, "NOTES 2"), desk.GameInput, desk.Frame);
         for (int i = 0; i < 15; i++) desk.Frame();
+        Assert.Contains(desk.Drawer.items, i => (i.item as Sprite)?.part.image == portrait);
         Click(Find(desk.Drawer, "WRITE"), desk.GameInput, desk.Frame);
         UnityEngine.Input.Press(KeyCode.A);
         Assert.False(desk.GameInput.getKeyJustDown((int)KeyCode.A));
@@ -253,7 +260,7 @@ public class JobTests : GameTest
         Assert.False(GameState.EndDayRequested);
 
         Tap(KeyCode.Return, desk.Frame);
-        Assert.Contains("[Bloc-notes] Note écrite : « ABC » (2 note(s)).", Loader.Log);
+        Assert.Contains("[Bloc-notes] Note écrite : « ABC » (3 note(s)).", Loader.Log);
         UnityEngine.Input.Press(KeyCode.A);
         Assert.True(desk.GameInput.getKeyJustDown((int)KeyCode.A));
     }
