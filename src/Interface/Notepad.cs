@@ -22,7 +22,7 @@ namespace PapersPleasePlus.Interface
         private static bool _open;
         private static double _t;                                 // animation glissement 0..1
         private static int _dayId = int.MinValue;
-        private static UiRect _tab;                               // zone déclarée en repos (§4.9)
+        private static UiRect _tab;                               // zone déclarée en repos
         private static UiRect _tabDrawn;                          // zone effectivement dessinée
         private static UiRect _panel;                             // zone déclarée : jusqu'en bas du bureau
         private static bool _layoutLogged;
@@ -164,7 +164,7 @@ namespace PapersPleasePlus.Interface
         }
 
         // ------------------------------------------------------------------
-        //  GÉOMÉTRIE — grands éléments du bureau (§4.10) ; déclarés en repos,
+        //  GÉOMÉTRIE — grands éléments du bureau ; déclarés en repos,
         //  jamais mesurés au dessin.
         // ------------------------------------------------------------------
 
@@ -276,11 +276,10 @@ namespace PapersPleasePlus.Interface
             return new UiRect(_panel.X, _panel.Y, _panel.W, h);
         }
 
-        /// <summary>Clic droit sur un élément du bureau. §4.4d — plus de course
-        /// par simulation : la prise du clic en attente (NotepadPick.Begin)
-        /// désigne DIRECTEMENT l'élément atteint par la logique de jeu.
-        /// §4.13d — une note EXISTANTE se retire par clic droit sur le même
-        /// élément.</summary>
+        /// <summary>Clic droit sur un élément du bureau : la prise du clic en
+        /// attente (NotepadPick.Begin) désigne DIRECTEMENT l'élément atteint par
+        /// la logique de jeu. Une note EXISTANTE se retire par clic droit sur le
+        /// même élément.</summary>
         private static void RightClick(double x, double y)
         {
             Booth booth = Core.GameState.CurrentBooth;
@@ -453,7 +452,7 @@ namespace PapersPleasePlus.Interface
                 // fournit pas l'image demandée : elle est rejetée.
                 if (img != null && img.width > 70)
                 {
-                    // Taille réduite pour voir tout le portrait (§4.22).
+                    // Taille réduite pour voir tout le portrait.
                     img = env.getImage(category, name, 0.5, 0, 0) ?? img;
                 }
                 else
@@ -625,7 +624,7 @@ namespace PapersPleasePlus.Interface
                 double x = _panel.X + 6;
                 void Line(double ly, string s, uint color)
                 {
-                    // § 4.22c — chaque ligne DESSINÉE reste dans le panneau animé.
+                    // Chaque ligne DESSINÉE reste dans le panneau animé.
                     if (ly < panelRect.Y || ly + lh > panelRect.Y + panelRect.H)
                         return;
                     Ui.Label(x, ly, s, _small, color, 0, 0);
