@@ -407,7 +407,7 @@ namespace PapersPleasePlus.Interface
                     frame.w = fullImg.width;
                     frame.h = fullImg.height;
                     note.Face = new app.vis.Sprite(new PartData(fullImg, frame));
-                    note.Face.layer = 50;
+                    note.Face.layer = GameUi.Layer;
                     note.FaceW = fullImg.width;
                     note.FaceH = fullImg.height;
                     // A note that has a photo carries no text value.

@@ -51,7 +51,7 @@ namespace PapersPleasePlus.Triche
                     Trim();
                     sb.Append('\n').Append("======== Session du ")
                       .Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm"))
-                      .Append(" — Papers Please Plus ").Append("1.1.0")
+                      .Append(" — ").Append(Plugin.Name).Append(' ').Append(Plugin.Version)
                       .Append(" — citations : ").Append(ModConfig.ModeCitations.Value)
                       .Append(" ========\n");
                 }
