@@ -178,8 +178,7 @@ public class ModMenu : MonoBehaviour
             return 0f;
         try
         {
-            var delta = Input.mouseScrollDelta;
-            return delta.y;
+            return Input.mouseScrollDelta.y;
         }
         catch (Exception)
         {

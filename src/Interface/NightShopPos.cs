@@ -10,10 +10,9 @@ namespace PapersPleasePlus.Interface
 	static class FamilyVisualsCtorPatch
 	{
 		static System.Reflection.MethodBase TargetMethod()
-    	{
-        	var t = typeof(play.night.FamilyVisuals);
-        	return AccessTools.Method(t, "__hx_ctor_play_night_FamilyVisuals");
-    	}
+		{
+			return AccessTools.Method(typeof(play.night.FamilyVisuals), "__hx_ctor_play_night_FamilyVisuals");
+		}
 		/// <summary>
 		/// __0 is the constructor's first argument; exceptions are logged, not rethrown.
 		/// </summary>

@@ -179,7 +179,7 @@ namespace PapersPleasePlus.Interface
                 // fallback values are kept.
                 string src = "secours";
                 app.vis.Rect desk = null;
-                try { desk = ((Ent)Core.GameState.CurrentBooth)?.env?.layout?.desk; }
+                try { desk = Core.GameState.CurrentBooth?.env?.layout?.desk; }
                 catch (Exception) { }
                 if (desk != null && desk.w > 20 && desk.h > 20)
                 {
@@ -467,7 +467,7 @@ namespace PapersPleasePlus.Interface
                 Plugin.Logger.LogWarning($"[Bloc-notes] Image du jeu pour {path} : {ex.Message}");
             }
 
-            Db db = ((Ent)booth)?.env?.db;
+            Db db = booth?.env?.db;
             // "Criminal" has 8 letters, so "Criminal3" gives index 3. A non-numeric suffix skips
             // this step.
             if (name.StartsWith("Criminal") && int.TryParse(name.Substring(8), out int idx))
