@@ -574,12 +574,12 @@ internal static class NightShop
         var provided = StoryState.kValidUpgradesDesktop;
         if (ss == null || provided == null)
             return;
-        var q = CurrentBudget.worldPos();
+        var origin = CurrentBudget.worldPos();
 
         for (int i = 0; i < provided.length; i++)
         {
             // _bottom includes every game slot, including those skipped below.
-            _bottom = Math.Max(_bottom, q.y + PosY + i * StepY + SlotH);
+            _bottom = Math.Max(_bottom, origin.y + PosY + i * StepY + SlotH);
             var up = provided.__get(i)?.TryCast<Upgrade>();
             if (up == null)
                 continue;
@@ -589,7 +589,7 @@ internal static class NightShop
             _slots.Add(new Slot
             {
                 Offer = offer,
-                Rect = new UiRect(q.x + PosX + i * StepX, q.y + PosY + i * StepY, SlotW, SlotH),
+                Rect = new UiRect(origin.x + PosX + i * StepX, origin.y + PosY + i * StepY, SlotW, SlotH),
             });
         }
 
@@ -600,7 +600,7 @@ internal static class NightShop
         int added = provided.length;
         foreach (var offer in Ameliorations.ModOffers)
         {
-            var r = new UiRect(q.x + PosX + added * StepX, q.y + PosY + added * StepY, SlotW, SlotH);
+            var r = new UiRect(origin.x + PosX + added * StepX, origin.y + PosY + added * StepY, SlotW, SlotH);
             // Owned mod slots are still listed, but the pointer handler skips them.
             _slots.Add(new Slot { Offer = offer, Rect = r, Owned = offer.Owned(ss) });
             _bottom = Math.Max(_bottom, r.Y + r.H);

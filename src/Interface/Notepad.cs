@@ -705,13 +705,13 @@ namespace PapersPleasePlus.Interface
                 }
 
                 // Bas du panneau : ÉCRIRE (+ VIDER s'il y a des notes).
-                double by2 = ty + 2;
+                double buttonsY = ty + 2;
                 // The buttons only appear when their whole line fits in the visible panel.
-                if (by2 + lh <= panelRect.Y + panelRect.H)
+                if (buttonsY + lh <= panelRect.Y + panelRect.H)
                 {
                     string wr = Typing ? Lang.T("OK (ENTRÉE)", "OK (ENTER)") : Lang.T("ÉCRIRE", "WRITE");
                     double ww = Ui.Measure(wr, _small, 3);
-                    var wrect = new UiRect(x, by2, ww, lh);
+                    var wrect = new UiRect(x, buttonsY, ww, lh);
                     bool whov = Ui.Hover(wrect);
                     Ui.Label(wrect.X, wrect.Y, wr, _small, whov ? 0xFFFFFFFFu : CInk, whov ? CInk : 0x00000000u, 3, 0);
                     Ui.OnClick(wrect, () =>
@@ -723,7 +723,7 @@ namespace PapersPleasePlus.Interface
                     {
                         string cl = Lang.T("VIDER", "CLEAR");
                         double cw = Ui.Measure(cl, _small, 3);
-                        var crect = new UiRect(rx - cw, by2, cw, lh);
+                        var crect = new UiRect(rx - cw, buttonsY, cw, lh);
                         bool chov = Ui.Hover(crect);
                         Ui.Label(crect.X, crect.Y, cl, _small, chov ? 0xFFFFFFFFu : CRed, chov ? CRed : 0x00000000u, 3, 0);
                         // CLEAR is hidden while typing, so a draft cannot be cleared along with
